@@ -18,7 +18,7 @@ public class LinuxPaths : IPlatformPaths
 
     public string WireguardExecutablePath => "/usr/bin/wg-quick";
 
-    public string WireguardTunnelName => "MelvirenManagedTunnel";
+    public string WireguardTunnelName => "MelvirenTunnel";
 
     public string WireguardServiceFullName => "melviren-tunnel";
 

@@ -1,0 +1,39 @@
+using System.Security.Cryptography;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SyreVo;
+using SyreVo.Abstractions;
+using SyreVo.Platforms.Linux;
+using SyreVo.Platforms.MacOS;
+
+IPlatformPaths paths = OperatingSystem.IsMacOS() ? new MacOSPaths() : new LinuxPaths();
+Directory.CreateDirectory(paths.LogDirectory);
+
+var apiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+var tunnelShouldBeUp = false;
+
+using var host = Host.CreateDefaultBuilder(args)
+    .UseSystemd()
+    .ConfigureLogging(logging => logging.AddFile(paths.LogFilePath))
+    .ConfigureServices(services =>
+    {
+        services.AddSingleton<IWireGuardManager>(provider => OperatingSystem.IsMacOS()
+            ? ActivatorUtilities.CreateInstance<MacOSWireGuardManager>(provider, apiKey, paths)
+            : ActivatorUtilities.CreateInstance<LinuxWireGuardManager>(provider, apiKey, paths));
+        services.AddHostedService(provider =>
+        {
+            var apiServer = ActivatorUtilities.CreateInstance<ApiServer>(provider, apiKey, paths);
+            apiServer.SetTunnelStateCallback(shouldBeUp => tunnelShouldBeUp = shouldBeUp);
+            return apiServer;
+        });
+    })
+    .Build();
+
+var wireGuardManager = host.Services.GetRequiredService<IWireGuardManager>();
+await wireGuardManager.InitializeAsync();
+
+await host.StartAsync();
+await host.WaitForShutdownAsync();
+
+if (tunnelShouldBeUp)
+    await wireGuardManager.StopTunnelDirectlyAsync();
