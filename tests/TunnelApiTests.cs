@@ -34,7 +34,7 @@ public class TunnelApiTests
     }
 
     [Fact]
-    public async Task Start_WithoutAClientConfig_Fails()
+    public async Task StartAndReload_WithoutAClientConfig_Fail()
     {
         File.Delete(Paths.WireguardConfigPath);
         await using var service = await StartAsync();
@@ -42,6 +42,10 @@ public class TunnelApiTests
         var start = await service.Client.PostAsync("/api/tunnel/start", null);
         Assert.Equal(HttpStatusCode.InternalServerError, start.StatusCode);
         Assert.Contains("Failed to start tunnel", await start.Content.ReadAsStringAsync());
+
+        var reload = await service.Client.PostAsync("/api/tunnel/reload", null);
+        Assert.Equal(HttpStatusCode.InternalServerError, reload.StatusCode);
+        Assert.Contains("Failed to reload configuration", await reload.Content.ReadAsStringAsync());
     }
 
     [Fact]

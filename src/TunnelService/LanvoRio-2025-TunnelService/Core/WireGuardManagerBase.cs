@@ -143,8 +143,8 @@ namespace SyreVo.Core
                         await Task.Delay(delays[attempt - 1]);
                     }
                     
-                    // Try resolving using Cloudflare DNS (1.1.1.1)
-                    var cloudflareENdPoint = new IPEndPoint(IPAddress.Parse("1.1.1.1"), 53);
+                    // Try resolving using Cloudflare DNS (1.1.1.1), or the server that MELVIREN_DNS_SERVER names
+                    var cloudflareENdPoint = IPEndPoint.Parse(Environment.GetEnvironmentVariable("MELVIREN_DNS_SERVER") ?? "1.1.1.1:53");
                     
                     using (var udpClient = new UdpClient())
                     {
