@@ -149,7 +149,7 @@ public class MacOSWireGuardManager : WireGuardManagerBase
                     StartInfo = new ProcessStartInfo
                     {
                         FileName = GetWgQuickPath(),
-                        ArgumentList = { "up", interfaceName },
+                        ArgumentList = { "up", standardConfigPath },
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
@@ -268,7 +268,7 @@ public class MacOSWireGuardManager : WireGuardManagerBase
                 StartInfo = new ProcessStartInfo
                 {
                     FileName = GetWgQuickPath(),
-                    ArgumentList = { "down", interfaceName },
+                    ArgumentList = { "down", await GetSavedConfigPathAsync() ?? interfaceName },
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -353,7 +353,7 @@ public class MacOSWireGuardManager : WireGuardManagerBase
                     StartInfo = new ProcessStartInfo
                     {
                         FileName = GetWgQuickPath(),
-                        ArgumentList = { "down", interfaceName },
+                        ArgumentList = { "down", await GetSavedConfigPathAsync() ?? interfaceName },
                         UseShellExecute = false,
                         CreateNoWindow = true
                     }
