@@ -7,6 +7,19 @@ using SyreVo.Platforms.Linux;
 using SyreVo.Platforms.MacOS;
 
 IPlatformPaths paths = OperatingSystem.IsMacOS() ? new MacOSPaths() : new LinuxPaths();
+
+if (OperatingSystem.IsLinux() && args.FirstOrDefault() is "install" or "uninstall" or "status")
+{
+    IPlatformService service = new LinuxService(paths);
+    if (args[0] == "install")
+        return await service.InstallServiceAsync() ? 0 : 1;
+    if (args[0] == "uninstall")
+        return await service.UninstallServiceAsync() ? 0 : 1;
+    var status = await service.IsServiceInstalledAsync() ? await service.GetServiceStatusAsync() : ServiceStatus.NotInstalled;
+    Console.WriteLine($"{service.GetServiceDisplayName()} ({service.GetServiceName()}): {status}");
+    return 0;
+}
+
 Directory.CreateDirectory(paths.LogDirectory);
 
 var apiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
@@ -37,3 +50,5 @@ await host.WaitForShutdownAsync();
 
 if (tunnelShouldBeUp)
     await wireGuardManager.StopTunnelDirectlyAsync();
+
+return 0;

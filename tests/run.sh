@@ -4,6 +4,9 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
+# Where systemd is not running, its stand-in in stubs/ takes systemctl's place for the service commands
+[ -d /run/systemd/system ] || install -m 755 stubs/systemctl /usr/local/sbin/systemctl
+
 dotnet publish src -c Release -o /opt/melviren/2025.3.0-Tunnel
 dotnet build tests
 
