@@ -36,6 +36,7 @@ public class TunnelApiTests
     [Fact]
     public async Task StartAndReload_WithoutAClientConfig_Fail()
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(Paths.WireguardConfigPath)!);
         File.Delete(Paths.WireguardConfigPath);
         await using var service = await StartAsync();
 
