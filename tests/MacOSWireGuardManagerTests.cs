@@ -1,3 +1,4 @@
+using System.Runtime.Versioning;
 using Microsoft.Extensions.Logging.Abstractions;
 using SyreVo.Platforms.MacOS;
 using static SyreVo.Tests.RunningService;
@@ -7,6 +8,7 @@ namespace SyreVo.Tests;
 /// <summary>
 /// The macOS manager, with this machine's wg-quick standing in for macOS's.
 /// </summary>
+[UnsupportedOSPlatform("windows")]
 public class MacOSWireGuardManagerTests
 {
     [Fact]
@@ -22,12 +24,13 @@ public class MacOSWireGuardManagerTests
         var interfaceName = Interfaces().Trim();
         Assert.StartsWith("utun", interfaceName);
         var writtenConfig = Path.Combine(paths.BaseDirectory, "wireguard", interfaceName + ".conf");
-        Assert.True(File.Exists(writtenConfig));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(writtenConfig));
 
         Assert.True(await manager.StopTunnelAsync());
         Assert.Contains("Status: Stopped", await manager.GetTunnelStatusAsync());
         Assert.False(File.Exists(writtenConfig));
         Assert.Empty(Interfaces().Trim());
+        Assert.True(await manager.StopTunnelAsync());
 
         File.Delete(paths.WireguardConfigPath);
         Assert.False(await manager.StartTunnelAsync());

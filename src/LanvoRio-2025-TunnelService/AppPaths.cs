@@ -15,7 +15,7 @@ namespace SyreVo
         public static readonly string WireguardServiceDescription = "Melviren managed VPN tunnel service using WireGuard";
         
         private static readonly string BaseDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "Melviren"
         );
         

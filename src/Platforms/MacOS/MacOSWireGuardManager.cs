@@ -1,10 +1,12 @@
 using System.Diagnostics;
+using System.Runtime.Versioning;
 using SyreVo.Abstractions;
 using SyreVo.Core;
 using Microsoft.Extensions.Logging;
 
 namespace SyreVo.Platforms.MacOS;
 
+[UnsupportedOSPlatform("windows")]
 public class MacOSWireGuardManager : WireGuardManagerBase
 {
     private readonly MacOSPaths _macPaths;
@@ -139,8 +141,12 @@ public class MacOSWireGuardManager : WireGuardManagerBase
             
             try
             {
-                // Copy the config to a standard location with the correct interface name
-                await File.WriteAllTextAsync(standardConfigPath, configContent);
+                // Copy the config to a standard location with the correct interface name, readable by its owner alone: it holds the private key
+                File.Delete(standardConfigPath); // a copy left by an earlier run would keep its mode
+                await using (var writer = new StreamWriter(standardConfigPath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))
+                {
+                    await writer.WriteAsync(configContent);
+                }
                 _logger.LogInformation("Config written to: {Path}", standardConfigPath);
                 
                 // Bring the interface up with wg-quick
@@ -482,8 +488,8 @@ public class MacOSWireGuardManager : WireGuardManagerBase
         }
         catch { }
 
-        // Ultimate fallback - typical first utun interface
-        return "utun99";
+        // No WireGuard interface found
+        return string.Empty;
     }
 
     private async Task SaveInterfaceNameAsync()

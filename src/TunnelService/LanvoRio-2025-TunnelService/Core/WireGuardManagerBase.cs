@@ -41,6 +41,7 @@ namespace SyreVo.Core
         public virtual async Task<bool> ReloadConfigurationAsync()
         {
             await _operationSemaphore.WaitAsync();
+            bool released = false;
             try
             {
                 _logger.LogInformation("Updating WireGuard configuration");
@@ -86,6 +87,7 @@ namespace SyreVo.Core
 
                 // IMPORTANT: Release semaphore before potentially long-running service operations
                 _operationSemaphore.Release();
+                released = true;
                 
                 // Stop tunnel service to ensure file isn't locked
                 try
@@ -118,7 +120,7 @@ namespace SyreVo.Core
             finally
             {
                 // Only release if we haven't already released it
-                if (_operationSemaphore.CurrentCount == 0)
+                if (!released)
                 {
                     _operationSemaphore.Release();
                 }
@@ -273,8 +275,8 @@ namespace SyreVo.Core
                 }
                 offset += 5; // Skip end of name, QTYPE and QCLASS
                 
-                // Parse answer section
-                if (offset + 12 <= response.Length)
+                // Parse answer section, skipping records that are not A records (such as a CNAME before it)
+                for (int answers = response[6] << 8 | response[7]; answers > 0 && offset + 12 <= response.Length; answers--)
                 {
                     // Skip name (usually compressed pointer)
                     offset += 2;
@@ -289,6 +291,10 @@ namespace SyreVo.Core
                             // Extract IPv4 address
                             return $"{response[offset]}.{response[offset + 1]}.{response[offset + 2]}.{response[offset + 3]}";
                         }
+                    }
+                    else
+                    {
+                        offset += 10 + (response[offset + 8] << 8 | response[offset + 9]); // Skip TYPE, CLASS, TTL, RDLENGTH and RDATA
                     }
                 }
             }
