@@ -211,7 +211,6 @@ namespace SyreVo
                                     }
                                 });
 
-                                // Add a paths endpoint
                                 endpoints.MapGet("/api/tunnel/paths", async context =>
                                 {
                                     if (!ValidateApiKey(context))
@@ -243,7 +242,6 @@ namespace SyreVo
                 
                 _logger.LogInformation($"API server started on http://localhost:{_paths.ApiPort}");
                 
-                // Add a health check timer
                 StartHealthCheckTimer();
             }
             catch (Exception ex)

@@ -5,8 +5,8 @@ namespace SyreVo
 {
     public static class AppPaths
     {
-        public static readonly string ServiceName = $"MelvirenClientv2025.1.0Tunnel";
-        public static readonly string ServiceDisplayName = $"Melviren Client Tunnel Service";
+        public static readonly string ServiceName = "MelvirenClientv2025.1.0Tunnel";
+        public static readonly string ServiceDisplayName = "Melviren Client Tunnel Service";
         public static readonly string ServiceDescription = "Manages WireGuard tunnels for Melviren Client";
         public static readonly string WireguardServiceNamePrefix = "WireGuardTunnel$"; // Standard WireGuard service prefix
         public static readonly string WireguardTunnelName = "MelvirenManagedTunnel";

@@ -55,7 +55,7 @@ namespace SyreVo.Core
 
                 string config = await File.ReadAllTextAsync(_paths.WireguardConfigPath);
                 string pattern = @"Endpoint\s*=\s*([^:]+):(\d+)";
-                var matches = System.Text.RegularExpressions.Regex.Matches(config, pattern);
+                var matches = Regex.Matches(config, pattern);
                 
                 // Resolve all hostnames to IPs
                 foreach (Match match in matches)
@@ -146,11 +146,11 @@ namespace SyreVo.Core
                     }
                     
                     // Try resolving using Cloudflare DNS (1.1.1.1), or the server that MELVIREN_DNS_SERVER names
-                    var cloudflareENdPoint = IPEndPoint.Parse(Environment.GetEnvironmentVariable("MELVIREN_DNS_SERVER") ?? "1.1.1.1:53");
+                    var dnsServerEndPoint = IPEndPoint.Parse(Environment.GetEnvironmentVariable("MELVIREN_DNS_SERVER") ?? "1.1.1.1:53");
                     
                     using (var udpClient = new UdpClient())
                     {
-                        udpClient.Connect(cloudflareENdPoint);
+                        udpClient.Connect(dnsServerEndPoint);
                         
                         // Build DNS query
                         byte[] query = BuildDnsQuery(hostname);
@@ -174,7 +174,7 @@ namespace SyreVo.Core
                         var response = result.Buffer;
                         
                         // Accept only a reply from the queried server that answers this query
-                        if (!cloudflareENdPoint.Equals(result.RemoteEndPoint) ||
+                        if (!dnsServerEndPoint.Equals(result.RemoteEndPoint) ||
                             response.Length < 12 ||
                             response[0] != query[0] || response[1] != query[1] ||
                             (response[2] & 0x80) == 0 ||

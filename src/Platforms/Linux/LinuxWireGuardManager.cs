@@ -14,7 +14,7 @@ public class LinuxWireGuardManager : WireGuardManagerBase
     private string? _detectedWgQuickPath;
 
     public LinuxWireGuardManager(
-        Microsoft.Extensions.Logging.ILogger<LinuxWireGuardManager> logger,
+        ILogger<LinuxWireGuardManager> logger,
         string apiKey,
         IPlatformPaths paths) : base(logger, apiKey, paths)
     {

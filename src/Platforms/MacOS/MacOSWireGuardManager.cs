@@ -455,8 +455,7 @@ public class MacOSWireGuardManager : WireGuardManagerBase
             var interfaceFile = Path.Combine(_paths.ServiceDataDirectory, "interface.name");
             if (File.Exists(interfaceFile))
             {
-                var savedName = await File.ReadAllTextAsync(interfaceFile);
-                return savedName;
+                return await File.ReadAllTextAsync(interfaceFile);
             }
 
             // Fall back to checking active WireGuard interfaces
